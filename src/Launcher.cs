@@ -192,12 +192,12 @@ internal static class Launcher {
       }
       // HEAD still reports the full body length. Connection: close matches one request per
       // connection.
-      string head2 = "HTTP/1.1 " + status + "\r\nContent-Type: " + type +
+      string headerText = "HTTP/1.1 " + status + "\r\nContent-Type: " + type +
         "\r\nContent-Length: " + body.Length +
         "\r\nX-Content-Type-Options: nosniff\r\nCache-Control: no-store\r\nX-Ember-Budget: " + Marker +
         "\r\nConnection: close\r\n\r\n";
-      byte[] headBytes = Encoding.ASCII.GetBytes(head2);
-      stream.Write(headBytes, 0, headBytes.Length);
+      byte[] headerBytes = Encoding.ASCII.GetBytes(headerText);
+      stream.Write(headerBytes, 0, headerBytes.Length);
       if (!head) stream.Write(body, 0, body.Length);
     }
   }
